@@ -45,7 +45,7 @@ namespace ConsoleApplication1 {
         const int eepromSize = 256;
         /// <summary>
         /// Indexed directly by DeviceIndex, so one slot per device. checkIndex only admits indices
-        /// 0 to 3, which fits well inside the 32 slots.
+        /// 0 to 31, one for each bit of the driver's mask.
         /// </summary>
         static IntPtr[] pAcquireBuffers = new IntPtr[32];
         static int[] AcquireBufferSizes = new int[32];
@@ -99,9 +99,9 @@ namespace ConsoleApplication1 {
                 ErrorMessage = e.Message;
                 AvailableDevices = 0;
             }
-            // Only bits 0 to 3 of the driver's mask are checked, so at most indices 0 to 3 are
-            // ever reported. A set bit n means device index n is present.
-            for (int i = 0; i < 4; i++) {
+            // All 32 bits of the driver's mask are checked. A set bit n means device index n is
+            // present.
+            for (int i = 0; i < 32; i++) {
                 if ((AvailableDevices & (1u << i)) != 0) {
                     IndexList.Add(i);
                 }

@@ -7,7 +7,8 @@ using System.Threading;
 using Xunit;
 
 namespace ConsoleApplication1.Tests {
-    // One simulated board, index 0 with serial number 1, whose analog input is the stand-in's ramp.
+    // Five simulated boards (tests.runsettings), indices 0 to 4 with serial numbers 1 to 5, whose
+    // analog input is the stand-in's ramp.
     public class AIOUSBTests {
         static string Fails(Action call) {
             return Assert.Throws<Exception>(call).Message;
@@ -19,13 +20,14 @@ namespace ConsoleApplication1.Tests {
 
         [Fact]
         public void FindsTheBoardAndItsIdentity() {
-            Assert.Equal(new[] { 0 }, AIOUSB.GetDevices());
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, AIOUSB.GetDevices());
             AIOUSB.DeviceInfo info = AIOUSB.QueryDeviceInfo(0);
             Assert.Equal("Simulated ADC board", info.ProductName);
             Assert.Equal(4, info.DIOBytes);
             Assert.Equal(1, info.Counters);
             Assert.Equal("1", AIOUSB.GetDeviceSerialNumber(0));
             Assert.Equal("SIM-0000000000000001", AIOUSB.GetDeviceUniqueString(0));
+            Assert.Equal("5", AIOUSB.GetDeviceSerialNumber(4));
             AIOUSB.CloseDevice(0);
             AIOUSB.ClearDevices();
         }
@@ -33,7 +35,8 @@ namespace ConsoleApplication1.Tests {
         [Fact]
         public void FindsBoardsBySerialNumberAndEEPROM() {
             Assert.Equal(0, AIOUSB.GetDeviceBySerialNumber("1"));
-            Assert.Equal("Device with specified serial number not found.", Fails(() => AIOUSB.GetDeviceBySerialNumber("2")));
+            Assert.Equal(4, AIOUSB.GetDeviceBySerialNumber("5"));
+            Assert.Equal("Device with specified serial number not found.", Fails(() => AIOUSB.GetDeviceBySerialNumber("6")));
             AIOUSB.CustomEEPROMWriteString(0, 0, "AB");
             Assert.Equal(new[] { 0 }, AIOUSB.GetDevicesByEEPROMByte((byte)'A'));
             Assert.Empty(AIOUSB.GetDevicesByEEPROMByte((byte)'B'));
@@ -138,7 +141,7 @@ namespace ConsoleApplication1.Tests {
 
         [Fact]
         public void CallsWithAnIndexThatHasNoBoardThrow() {
-            Assert.Equal("Invalid device index requested.", Fails(() => AIOUSB.CTR_StartOutputFreq(1, 0, 1000)));
+            Assert.Equal("Invalid device index requested.", Fails(() => AIOUSB.CTR_StartOutputFreq(5, 0, 1000)));
         }
     }
 }
