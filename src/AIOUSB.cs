@@ -127,7 +127,7 @@ namespace ConsoleApplication1 {
             IntPtr pIID = Marshal.AllocHGlobal(16 * 1024);
             // The starting code is nonzero, so if the native call never sets it, checkReturnCode
             // still throws.
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             string returnString = string.Empty;
             try {
                 // The size slot goes in as the buffer capacity (16 KiB). The driver may overwrite
@@ -159,7 +159,7 @@ namespace ConsoleApplication1 {
         public static DeviceInfo QueryDeviceInfo(int DeviceIndex) {
             checkIndex(DeviceIndex);
             DeviceInfo currentInfo = new DeviceInfo();
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pPID = Marshal.AllocHGlobal(4);
             IntPtr pNameSize = Marshal.AllocHGlobal(4);
             IntPtr pName = Marshal.AllocHGlobal(2 * 1024);
@@ -200,7 +200,7 @@ namespace ConsoleApplication1 {
             // the data. For example, StartAddress 250 requests 6 bytes, allocates 7, and zeroes
             // byte 6.
             IntPtr pString = Marshal.AllocHGlobal(eepromSize - StartAddress + 1);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             string returnString = string.Empty;
             try {
                 Marshal.WriteInt32(pSize, eepromSize - StartAddress);
@@ -234,7 +234,7 @@ namespace ConsoleApplication1 {
             }
             IntPtr pSize = Marshal.AllocHGlobal(4);
             IntPtr pData = Marshal.AllocHGlobal(NumBytes);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             byte[] returnBytes = new byte[NumBytes];
             try {
                 Marshal.WriteInt32(pSize, NumBytes);
@@ -264,7 +264,7 @@ namespace ConsoleApplication1 {
             // is stored zero-terminated.
             UInt32 Size = (UInt32)(Data.Length + 1);
             IntPtr pData = Marshal.StringToHGlobalAnsi(Data);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 rCode = _CustomEEPROMWrite((uint)DeviceIndex, (UInt32)StartAddress, Size, pData);
             }
@@ -284,7 +284,7 @@ namespace ConsoleApplication1 {
             }
             UInt32 Size = (UInt32)(Data.Count());
             IntPtr pData = Marshal.AllocHGlobal(Data.Count());
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 for (int i = 0; i < Size; i++) {
                     Marshal.WriteByte(pData, i, Data[i]);
@@ -300,7 +300,7 @@ namespace ConsoleApplication1 {
         public static string GetDeviceSerialNumber(int DeviceIndex) {
             checkIndex(DeviceIndex);
             IntPtr pSerialNumber = Marshal.AllocHGlobal(8);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             string returnString = string.Empty;
             try {
                 rCode = _GetDeviceSerialNumber((uint)DeviceIndex, pSerialNumber);
@@ -377,7 +377,7 @@ namespace ConsoleApplication1 {
             IntPtr pData = Marshal.AllocHGlobal(Data.Length);
             // The tristate flag reaches the driver as a whole byte, either 0xFF or 0x00.
             byte bTristateAll = (byte)((TristateAll) ? 0xFF : 0x00);
-            uint rCode = 31;
+            uint rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 // The output mask is passed as a 4-byte integer by pointer. Data is copied as is,
                 // with no length check against the board.
@@ -395,7 +395,7 @@ namespace ConsoleApplication1 {
         public static void DIO_WriteAll(int DeviceIndex, int Data) {
             checkIndex(DeviceIndex);
             IntPtr pData = Marshal.AllocHGlobal(4);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 Marshal.WriteInt32(pData, Data);
                 rCode = _DIO_WriteAll((uint)DeviceIndex, pData);
@@ -420,7 +420,7 @@ namespace ConsoleApplication1 {
 
         public static void DIO_Write8(int DeviceIndex, int ByteIndex, byte Data) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 rCode = _DIO_Write8((uint)DeviceIndex, (UInt32)ByteIndex, Data);
             }
@@ -430,7 +430,7 @@ namespace ConsoleApplication1 {
 
         public static void DIO_Write1(int DeviceIndex, int BitIndex, Boolean Data) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 rCode = _DIO_Write1((uint)DeviceIndex, (UInt32)BitIndex, (byte)((Data) ? 1 : 0));
             }
@@ -440,7 +440,7 @@ namespace ConsoleApplication1 {
 
         public static int DIO_ReadAll(int DeviceIndex) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pData = Marshal.AllocHGlobal(4);
             int returnVal = 0;
             try {
@@ -474,7 +474,7 @@ namespace ConsoleApplication1 {
 
         public static byte DIO_Read8(int DeviceIndex, int ByteIndex) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pData = Marshal.AllocHGlobal(1);
             byte returnVal = 0;
             try {
@@ -490,7 +490,7 @@ namespace ConsoleApplication1 {
 
         public static Boolean DIO_Read1(int DeviceIndex, int BitIndex) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pData = Marshal.AllocHGlobal(1);
             byte returnVal = 0;
             try {
@@ -507,7 +507,7 @@ namespace ConsoleApplication1 {
 
         public static void ADC_SetCal(int DeviceIndex, String CalFileName) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pCalFileName = Marshal.StringToHGlobalAnsi(CalFileName);
             try {
                 rCode = _ADC_SetCal((uint)DeviceIndex, pCalFileName);
@@ -520,7 +520,7 @@ namespace ConsoleApplication1 {
 
         public static void ADC_SetConfig(int DeviceIndex, byte[] ConfigBuf) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pConfigBuf = Marshal.AllocHGlobal(ConfigBuf.Length);
             IntPtr pConfigBufSize = Marshal.AllocHGlobal(4);
             try {
@@ -540,7 +540,7 @@ namespace ConsoleApplication1 {
 
         public static void ADC_BulkAcquire(int DeviceIndex, int BufSize) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 // The unmanaged acquire buffer is cached per device and reused while BufSize stays
                 // the same. It stays allocated after this call returns because getBulkBytes and
@@ -562,7 +562,7 @@ namespace ConsoleApplication1 {
 
         public static int ADC_BulkPol(int DeviceIndex) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pData = Marshal.AllocHGlobal(4);
             int returnVal;
             try {
@@ -601,7 +601,7 @@ namespace ConsoleApplication1 {
         public static void ADC_BulkContinuousCallbackStart(int DeviceIndex, int BufSize, int BaseBufCount,
             int Context, ADCallback pCallback) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             try {
                 rCode = _ADC_BulkContinuousCallbackStart((uint)DeviceIndex, (UInt32)BufSize, (UInt32)BaseBufCount, (UInt32)Context, pCallback);
             }
@@ -612,7 +612,7 @@ namespace ConsoleApplication1 {
         public static void ADC_BulkContinuousCallbackStartClocked(int DeviceIndex, int BufSize, int BaseBufCount,
             int Context, ADCallback pCallback, double Hz) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             // 8 bytes hold exactly one double.
             IntPtr pHz = Marshal.AllocHGlobal(8);
             try {
@@ -630,7 +630,7 @@ namespace ConsoleApplication1 {
 
         public static int ADC_BulkContinuousEnd(int DeviceIndex) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             IntPtr pIOStatus = Marshal.AllocHGlobal(4);
             int returnVal;
             try {
@@ -647,7 +647,7 @@ namespace ConsoleApplication1 {
 
         public static void CTR_StartOutputFreq(int DeviceIndex, int BlockIndex, double Hz) {
             checkIndex(DeviceIndex);
-            UInt32 rCode = 31;
+            UInt32 rCode = (uint)WinError.ERROR_GEN_FAILURE;
             // 8 bytes hold the single double frequency passed by pointer.
             IntPtr pHz = Marshal.AllocHGlobal(8);
             try {
