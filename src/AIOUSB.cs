@@ -138,7 +138,7 @@ namespace ConsoleApplication1 {
                     int stringLength = Marshal.ReadInt32(pIIDSize);
                     // The string is cut to the length the driver reported, not to the first zero
                     // byte.
-                    returnString = Marshal.PtrToStringAnsi(pIID, Marshal.ReadInt32(pIIDSize));
+                    returnString = Marshal.PtrToStringAnsi(pIID, stringLength);
                 }
             }
             finally {
@@ -308,7 +308,7 @@ namespace ConsoleApplication1 {
                     // The driver writes 8 bytes, which are read as an unsigned 64-bit value. The
                     // result is its decimal text.
                     UInt64 serialNumber = (UInt64)Marshal.ReadInt64(pSerialNumber);
-                    returnString = ((UInt64)Marshal.ReadInt64(pSerialNumber)).ToString();
+                    returnString = serialNumber.ToString();
                 }
             }
             finally {
