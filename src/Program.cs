@@ -41,7 +41,7 @@ namespace ConsoleApplication1
             AIOUSB.CTR_StartOutputFreq(DeviceIndex, 0, OutputFreq); //Stop on-board trigger
             //----------------
 
-            Byte[] Config = new Byte[] { 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 0, (byte)5, (byte)49, 0, 0 };
+            Byte[] Config = new Byte[] { 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 0, 5, 49, 0, 0 };
             AIOUSB.ADC_SetConfig(DeviceIndex, Config);
             AIOUSB.ADC_SetCal(DeviceIndex, ":1TO1:");
 
